@@ -163,9 +163,11 @@ namespace AysnHelper
             }
             // Waits until the thread that owns this id releases its mutex, so it returns only once
             // that thread's locked section has ended. If no thread holds the mutex, the lock and
-            // unlock pair returns at once.
+            // unlock pair returns at once. The flag is then cleared, so that the thread's later
+            // requests run.
             Lock(threadId);
             UnLock(threadId);
+            abortFlag.bBool = false;
         }
 
         /// <summary>
@@ -281,8 +283,8 @@ namespace AysnHelper
             {
                 // 如果 不存在创建该线程的线程状态对象
                 abortFlag = new BooleanEx();
-                // A new flag starts out false. Nothing shown here sets it back to false after
-                // cancelRequest sets it.
+                // A new flag starts out false. cancelRequest sets it back to false once the thread
+                // has left its locked section.
                 abortFlag.bBool = false;
                 // 将创建完成的对象放入线程状态对象集合中
                 abortFlaglList.Add(threadId, abortFlag);

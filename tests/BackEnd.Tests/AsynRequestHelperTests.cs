@@ -18,10 +18,6 @@ namespace BackEnd.Tests
         private static readonly string baseUrl;
         private static readonly ManualResetEventSlim held = new ManualResetEventSlim();
 
-        // A cancelled thread id stays cancelled, and an id is handed out again once its thread is
-        // gone, so the cancelled worker stays referenced to the end of the run.
-        private static Thread cancelledWorker;
-
         static AsynRequestHelperTests()
         {
             TcpListener probe = new TcpListener(IPAddress.Loopback, 0);
@@ -117,8 +113,10 @@ namespace BackEnd.Tests
             Exception caught = null;
             bool forceQuit = false;
             bool unlocked = false;
+            string later = null;
+            ManualResetEventSlim cancelReturned = new ManualResetEventSlim();
             held.Reset();
-            cancelledWorker = new Thread(() =>
+            Thread worker = new Thread(() =>
             {
                 workerId = AppDomain.GetCurrentThreadId();
                 AsynRequestHelper.Lock();
@@ -134,16 +132,27 @@ namespace BackEnd.Tests
                 Thread.Sleep(300);
                 Volatile.Write(ref unlocked, true);
                 AsynRequestHelper.UnLock();
+                cancelReturned.Wait();
+                try
+                {
+                    later = ReadBody(AsynRequestHelper.GetResponse(Create("get")));
+                }
+                catch (WebException e)
+                {
+                    later = e.Message;
+                }
             });
-            cancelledWorker.Start();
+            worker.Start();
             Assert.True(held.Wait(5000), "the server never got the request");
 
             AsynRequestHelper.cancelRequest(workerId);
 
             Assert.True(Volatile.Read(ref unlocked), "cancelRequest returned before the worker's UnLock");
-            Assert.True(cancelledWorker.Join(5000));
+            cancelReturned.Set();
+            Assert.True(worker.Join(5000));
             Assert.IsType<WebException>(caught);
             Assert.True(forceQuit);
+            Assert.Equal("hello", later);
             Assert.False(AsynRequestHelper.isForceQuit());
         }
 
