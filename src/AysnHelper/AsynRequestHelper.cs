@@ -278,16 +278,20 @@ namespace AysnHelper
         private static BooleanEx createAbortFlag(int threadId)
         {
             BooleanEx abortFlag = null;
-            //判断线程状态中断队列中是否存在此线程编号的线程状态对象
-            if (!abortFlaglList.TryGetValue(threadId, out abortFlag))
+            // cancelRequest runs this for another thread's id, so the list is locked.
+            lock (abortFlaglList)
             {
-                // 如果 不存在创建该线程的线程状态对象
-                abortFlag = new BooleanEx();
-                // A new flag starts out false. cancelRequest sets it back to false once the thread
-                // has left its locked section.
-                abortFlag.bBool = false;
-                // 将创建完成的对象放入线程状态对象集合中
-                abortFlaglList.Add(threadId, abortFlag);
+                //判断线程状态中断队列中是否存在此线程编号的线程状态对象
+                if (!abortFlaglList.TryGetValue(threadId, out abortFlag))
+                {
+                    // 如果 不存在创建该线程的线程状态对象
+                    abortFlag = new BooleanEx();
+                    // A new flag starts out false. cancelRequest sets it back to false once the
+                    // thread has left its locked section.
+                    abortFlag.bBool = false;
+                    // 将创建完成的对象放入线程状态对象集合中
+                    abortFlaglList.Add(threadId, abortFlag);
+                }
             }
             return abortFlag;
         }
@@ -310,13 +314,16 @@ namespace AysnHelper
         private static RequestState createRequestState(int threadId)
         {
             RequestState myRequestState = null;
-            //判断请求异步执行对象中是否存在此线程编号的请求执行对象
-            if (!myRequestStateList.TryGetValue(threadId, out myRequestState))
+            lock (myRequestStateList)
             {
-                // 如果 不存在创建该线程的请求执行对象
-                myRequestState = new RequestState();
-                // 将创建完成的对象放入请求执行对象集合中
-                myRequestStateList.Add(threadId, myRequestState);
+                //判断请求异步执行对象中是否存在此线程编号的请求执行对象
+                if (!myRequestStateList.TryGetValue(threadId, out myRequestState))
+                {
+                    // 如果 不存在创建该线程的请求执行对象
+                    myRequestState = new RequestState();
+                    // 将创建完成的对象放入请求执行对象集合中
+                    myRequestStateList.Add(threadId, myRequestState);
+                }
             }
             return myRequestState;
         }
@@ -339,13 +346,16 @@ namespace AysnHelper
         private static Mutex createMutex(int threadId)
         {
             Mutex mutex = null;
-            //判断同步信号集合中是否存在此线程编号的线程同步信号
-            if (!mutexList.TryGetValue(threadId, out mutex))
+            lock (mutexList)
             {
-                // 如果 不存在创建该线程编号的线程同步信号,传入false，创建时不占有该信号
-                mutex = new Mutex(false);
-                // 将创建完成的信号放入信号集合中
-                mutexList.Add(threadId, mutex);
+                //判断同步信号集合中是否存在此线程编号的线程同步信号
+                if (!mutexList.TryGetValue(threadId, out mutex))
+                {
+                    // 如果 不存在创建该线程编号的线程同步信号,传入false，创建时不占有该信号
+                    mutex = new Mutex(false);
+                    // 将创建完成的信号放入信号集合中
+                    mutexList.Add(threadId, mutex);
+                }
             }
             return mutex;
         }
