@@ -47,7 +47,7 @@ namespace AysnHelper
         /// <summary>
         /// 异步状态对象列表
         /// </summary>
-        private static Dictionary<int, BooleanEx> abortFlaglList = new Dictionary<int, BooleanEx>();
+        private static Dictionary<int, BooleanEx> abortFlagList = new Dictionary<int, BooleanEx>();
 
         /// <summary>
         /// 异步请求链接超时异步对象集合
@@ -279,10 +279,10 @@ namespace AysnHelper
         {
             BooleanEx abortFlag = null;
             // cancelRequest runs this for another thread's id, so the list is locked.
-            lock (abortFlaglList)
+            lock (abortFlagList)
             {
                 //判断线程状态中断队列中是否存在此线程编号的线程状态对象
-                if (!abortFlaglList.TryGetValue(threadId, out abortFlag))
+                if (!abortFlagList.TryGetValue(threadId, out abortFlag))
                 {
                     // 如果 不存在创建该线程的线程状态对象
                     abortFlag = new BooleanEx();
@@ -290,7 +290,7 @@ namespace AysnHelper
                     // thread has left its locked section.
                     abortFlag.bBool = false;
                     // 将创建完成的对象放入线程状态对象集合中
-                    abortFlaglList.Add(threadId, abortFlag);
+                    abortFlagList.Add(threadId, abortFlag);
                 }
             }
             return abortFlag;
