@@ -96,7 +96,7 @@ namespace AysnHelper
             // Creates the thread's flag on first use, so a thread that has never been cancelled
             // gets false.
             int threadId = AppDomain.GetCurrentThreadId();
-            BooleanEx abortFlag = (BooleanEx)createAbortFlag(threadId);
+            BooleanEx abortFlag = createAbortFlag(threadId);
             return abortFlag.bBool;
         }
 
@@ -108,7 +108,7 @@ namespace AysnHelper
         {
             // A Mutex belongs to the thread that acquired it. UnLock must run on that same thread,
             // or ReleaseMutex throws.
-            Mutex m = (Mutex)createMutex(threadId);
+            Mutex m = createMutex(threadId);
             m.WaitOne();
         }
 
@@ -119,7 +119,7 @@ namespace AysnHelper
         /// <param name="threadId"></param>
         public static void UnLock(int threadId)
         {
-            Mutex m = (Mutex)createMutex(threadId);
+            Mutex m = createMutex(threadId);
             m.ReleaseMutex();
         }
 
@@ -131,7 +131,7 @@ namespace AysnHelper
             // Keys are the current thread's id, so Lock and UnLock without arguments must be
             // called on the same thread.
             int threadId = AppDomain.GetCurrentThreadId();
-            Mutex m = (Mutex)createMutex(threadId);
+            Mutex m = createMutex(threadId);
             m.WaitOne();
         }
 
@@ -142,7 +142,7 @@ namespace AysnHelper
         public static void UnLock()
         {
             int threadId = AppDomain.GetCurrentThreadId();
-            Mutex m = (Mutex)createMutex(threadId);
+            Mutex m = createMutex(threadId);
             m.ReleaseMutex();
         }
 
@@ -152,8 +152,8 @@ namespace AysnHelper
         /// <param name="threadId">线程编号</param>
         public static void cancelRequest(int threadId)
         {
-            BooleanEx abortFlag = (BooleanEx)createAbortFlag(threadId);
-            RequestState myRequestState=(RequestState)createRequestState(threadId);
+            BooleanEx abortFlag = createAbortFlag(threadId);
+            RequestState myRequestState=createRequestState(threadId);
             abortFlag.bBool = true;
             // The abort closes a request already in flight, and the flag stops a polling loop that
             // has not yet finished.
@@ -177,8 +177,8 @@ namespace AysnHelper
         /// <returns></returns>
         public static Stream GetRequestStream(WebRequest req)
         { 
-            BooleanEx abortFlag= (BooleanEx)createAbortFlag();
-            RequestState myRequestState= (RequestState)createRequestState();
+            BooleanEx abortFlag= createAbortFlag();
+            RequestState myRequestState= createRequestState();
            
             // The cast throws InvalidCastException for a non-HTTP request, before anything is
             // stored or started.
@@ -227,8 +227,8 @@ namespace AysnHelper
         /// <returns></returns>
         public static WebResponse GetResponse(WebRequest req)
         {
-            BooleanEx abortFlag = (BooleanEx)createAbortFlag();
-            RequestState myRequestState = (RequestState)createRequestState();
+            BooleanEx abortFlag = createAbortFlag();
+            RequestState myRequestState = createRequestState();
 
             myRequestState.request = (HttpWebRequest)req;
             IAsyncResult result = null;
