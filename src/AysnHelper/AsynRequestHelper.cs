@@ -198,8 +198,7 @@ namespace AysnHelper
                 // it from another thread while the request is still pending.
                 while (!result.IsCompleted && !myRequestState.bTimeOut)
                 {
-                    string show = string.Format("GetRequsetStream is {0} Complete", result.IsCompleted ? "" : "Not");
-                    Console.Write(show);
+                    Console.Write(string.Format("GetRequsetStream is {0} Complete", result.IsCompleted ? "" : "Not"));
                     if (abortFlag.bBool)
                     {
                         // Thrown as a WebException so that the catch below also aborts the request
@@ -242,8 +241,7 @@ namespace AysnHelper
                 // Ends by completion, timeout, or abort, as in GetRequestStream.
                 while (!result.IsCompleted && !myRequestState.bTimeOut)
                 {
-                    string show = string.Format("GetResponse is {0} Complete", result.IsCompleted ? "" : "Not");
-                    Console.Write(show);
+                    Console.Write(string.Format("GetResponse is {0} Complete", result.IsCompleted ? "" : "Not"));
                     if (abortFlag.bBool)
                     {
                         throw new WebException("AobrtRequest", new Exception());
