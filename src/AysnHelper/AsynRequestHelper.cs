@@ -32,8 +32,6 @@ namespace AysnHelper
     /// </summary>
     class BooleanEx
     {
-        private bool _bBool = false;
-
         public bool bBool { get; set; }
     }
 
